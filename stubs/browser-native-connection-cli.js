@@ -45,4 +45,3 @@ process.stdin.on('data', chunk => {
     }
   }
 });
-process.stdin.on('end', () => { process.exitCode = 0; });
