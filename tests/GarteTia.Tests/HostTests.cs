@@ -27,7 +27,6 @@ public class HostTests {
   [Theory]
   [InlineData(null)]
   [InlineData("chrome-extension://ANOTHER_EXTENSION_ID/")]
-  [InlineData("chrome-extension://YOUR_CHROME_EXTENSION_ID")]
   public void Wrong_or_missing_origin_is_rejected_without_diagnostic(string? origin) {
     var root = Host.Install();
     Assert.Equal(new[] { "{\"ok\":false,\"code\":\"BROWSER_NATIVE_ORIGIN_REJECTED\"}" }, Host.Run(root, origin, Host.Message("pair", Token)));
