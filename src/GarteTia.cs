@@ -75,13 +75,16 @@ internal static class GarteTia {
         if (process == null) throw new SafeException("BROWSER_NATIVE_PAIRING_START_FAILED");
         process.StandardInput.Write(Json.Serialize(message));
         process.StandardInput.Close();
-        var output = process.StandardOutput.ReadToEnd();
-        // Only stdout is interpreted, and anything the child writes to stderr is thrown away.
-        process.StandardError.ReadToEnd();
+        // Both pipes are read while the child runs, so the 30-second limit holds even when the child
+        // keeps stdout open or fills stderr. Only stdout is interpreted, and stderr is thrown away.
+        var reading = process.StandardOutput.ReadToEndAsync();
+        process.ErrorDataReceived += (_, __) => {};
+        process.BeginErrorReadLine();
         if (!process.WaitForExit(30000)) {
           try { process.Kill(); } catch {}
           throw new SafeException("BROWSER_NATIVE_PAIRING_TIMEOUT");
         }
+        var output = reading.Result;
         if (output.Length > MaxMessageBytes) throw new SafeException("BROWSER_NATIVE_PAIRING_OUTPUT_INVALID");
         Dictionary<string, object> outputMessage;
         try { outputMessage = Json.Deserialize<Dictionary<string, object>>(output.Trim()); }

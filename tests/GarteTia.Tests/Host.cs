@@ -29,6 +29,8 @@ internal static class Host {
     start.ArgumentList.Add(Path.Combine(root, "bin", "GarteTia.exe"));
     if (origin != null) start.ArgumentList.Add(origin);
     using var host = Process.Start(start)!;
+    // A host that hangs is killed after a minute, so that its test fails instead of hanging.
+    using var deadline = new Timer(_ => { try { host.Kill(true); } catch { } }, null, 60000, Timeout.Infinite);
     var input = host.StandardInput.BaseStream;
     foreach (var message in messages) {
       var bytes = Encoding.UTF8.GetBytes(message);

@@ -12,6 +12,16 @@ public class HostTests {
     Assert.Equal(("complete", "BROWSER_NATIVE_PAIRING_SUCCEEDED", null), Host.Diagnostic(root));
   }
 
+  /// <summary>A pairing script that fills stderr before stdout, or one that never ends, is still answered.</summary>
+  [Theory]
+  [InlineData("process.stderr.write('x'.repeat(1 << 20)); process.stdout.write('{\"ok\":true}');", "{\"ok\":true,\"paired\":true}")]
+  [InlineData("setInterval(() => {}, 1000);", "{\"ok\":false,\"code\":\"BROWSER_NATIVE_PAIRING_TIMEOUT\"}")]
+  public void Pair_is_answered_whatever_the_pairing_script_does_with_its_pipes(string script, string reply) {
+    var root = Host.Install();
+    File.WriteAllText(Path.Combine(root, "runtime/app/node_modules/@melnomex/windows-installer/dist/src/browser-native-pairing-cli.js"), script);
+    Assert.Equal(new[] { reply }, Host.Run(root, Host.Origin, Host.Message("pair", Token)));
+  }
+
   [Fact]
   public void Connect_after_pair_relays_frames_in_order_and_relays_refusal_of_another_token() {
     var root = Host.Install();
